@@ -1,0 +1,6 @@
+namespace PrilaRio.Utility {
+    /// <summary>
+    /// Raised when a time zone schedule changes. The args carry the details.
+    /// </summary>
+    public delegate void DnaTimeZoneChange(object sender, DnaTimeZoneChangeArgs args);
+}

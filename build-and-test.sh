@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Builds every part and runs all tests; installs what a new machine lacks (Debian packages).
+set -eu
+cd "$(dirname "$0")"
+need=()
+for p in mono-complete xvfb rabbitmq-server sqlite3 iproute2; do
+  dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+dotnet test ElevatorAccess.sln "$@"

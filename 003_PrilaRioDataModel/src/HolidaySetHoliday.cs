@@ -1,0 +1,17 @@
+namespace PrilaRio.Data.Model
+{
+    using System;
+    using System.ComponentModel.DataAnnotations;
+    using System.ComponentModel.DataAnnotations.Schema;
+
+    public class HolidaySetHoliday
+    {
+        [Key, Column(Order = 0)]
+        [DatabaseGenerated(DatabaseGeneratedOption.None)]
+        public int HolidaySet { get; set; }
+
+        [Key, Column(Order = 1)]
+        [DatabaseGenerated(DatabaseGeneratedOption.None)]
+        public int HolidayID { get; set; }
+    }
+}

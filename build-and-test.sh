@@ -10,4 +10,5 @@ if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
-dotnet test ElevatorAccess.sln "$@"
+# The WinForms programs need an X display: the tests run inside Xvfb.
+xvfb-run -a -s "-screen 0 1280x1024x24" dotnet test ElevatorAccess.sln "$@"

@@ -4,34 +4,6 @@ using System.Net.Configuration;
 namespace PelriTix
 {
     /// <summary>
-    /// OnlineStatus casts the raw Status byte: 0 is Unknown, 1 Offline, 2 Online; other bytes give
-    /// unnamed values.
-    /// </summary>
-    public enum DedStatus
-    {
-        Unknown,
-        Offline,
-        Online
-    }
-
-    /// <summary>
-    /// Values are the 16-bit command field at bytes 4-5. Unlisted numbers decode no payload and are
-    /// named "Unknown".
-    /// </summary>
-    public enum LormetroPacketType : ushort
-    {
-        AckNak                      = 0x01,
-        EsStatus                    = 0x02,
-        EsConfiguration             = 0x03,
-        SsCardSwipe                 = 0x04,
-        SsPinEntry                  = 0x05,
-        DispatchEvent               = 0x06,
-        RegisterCall                = 0x07,
-        RegisterCallBufferStatus    = 0x08,
-        DedCardSwipe                = 0x0b
-    };
-
-    /// <summary>
     /// Used for pending packets in both directions. Acknowledged stays at 1900-01-01 until an ACK
     /// is matched; read ElapsedMs only after that.
     /// </summary>

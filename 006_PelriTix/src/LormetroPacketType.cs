@@ -12,7 +12,8 @@ namespace PelriTix
         SsPinEntry = 0x0005,
         DispatchEvent = 0x0006,
         RegisterCall = 0x0007,
+        RegisterCallBufferStatus = 0x0008,
         EsEvent = 0x0008,
-        DedCardSwipe = 0x0009
+        DedCardSwipe = 0x000b
     }
 }

@@ -90,7 +90,7 @@ namespace Tests
                 Assert.Equal(new[] { 2 }, Enumerable.Range(0, 129).Where(i => !rear[i]));
 
                 cache.GetCardLandingMatrix(200, Kiosk, out front, out rear);
-                Assert.Empty(Enumerable.Range(0, 129).Where(i => !front[i] || !rear[i]));
+                Assert.DoesNotContain(Enumerable.Range(0, 129), i => !front[i] || !rear[i]);
             }
             finally { mgr.CancelTimeZoneWatcher(); }
         }

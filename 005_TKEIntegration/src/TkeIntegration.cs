@@ -288,7 +288,7 @@ namespace TKEIntegration
                 int flags = kioskNo.Flags();
                 try
                 {
-                    foreach (var kiosk in db.TKE_Kiosk.Where(k => kioskNo == 0 ||
+                    foreach (var kiosk in db.TKE_Kiosk.AsEnumerable().Where(k => kioskNo == 0 ||
                         (k.GroupNo == groupNo &&
                         (k.FloorNo == floorNo || floorNo == 0) &&
                         (k.KioskNo == itemId || itemId == 0) &&
@@ -331,7 +331,7 @@ namespace TKEIntegration
                     {
                         groupNo = (uint)groupNo.GroupNo();
                     }
-                    foreach (TKE_Groups group in db.TKE_Groups.Where(g => g.GroupNo == groupNo || groupNo == 0))
+                    foreach (TKE_Groups group in db.TKE_Groups.AsEnumerable().Where(g => g.GroupNo == groupNo || groupNo == 0))
                     {
                         // Each elevator is reported once for the front side and once for the rear,
                         // so a group of 4 cars gives 8 entries.
@@ -653,8 +653,8 @@ namespace TKEIntegration
         {
             SiLogger.LogMessage("Handled Unlock Floor: {0}.{1} - {2}", val.ObjectId.GroupNo(), val.ObjectId.Landing(), val.Expires);
             // The cache is changed first so the kiosk matrix and the status reply both show the
-            // new state; Expires is logged but not passed to the cache.
-            FlrCache.UnlockFloor(val.ObjectId.GroupNo(), val.ObjectId.Landing());
+            // new state.
+            FlrCache.UnlockFloor(val.ObjectId.GroupNo(), val.ObjectId.Landing(), val.Expires);
             CommManager.UpdateAllKiosksDefaultLandingMatrix(val.ObjectId.GroupNo());
             SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.Landing());
         }
@@ -663,7 +663,7 @@ namespace TKEIntegration
         private void HandleLockFloor(LockFloor val)
         {
             SiLogger.LogMessage("Handled Lock Floor: {0}.{1} - {2}", val.ObjectId.GroupNo(), val.ObjectId.Landing(), val.Expires);
-            FlrCache.LockFloor(val.ObjectId.GroupNo(), val.ObjectId.Landing());
+            FlrCache.LockFloor(val.ObjectId.GroupNo(), val.ObjectId.Landing(), val.Expires);
             CommManager.UpdateAllKiosksDefaultLandingMatrix(val.ObjectId.GroupNo());
             SendFloorStatus(val.ObjectId.GroupNo(), val.ObjectId.Landing());
         }

@@ -179,7 +179,7 @@ namespace TKEService
             if (args.RemoteHost != null)
             {
                 // '<' marks outbound traffic, '>' inbound.
-                char o = args.Direction == TkeCommDir.Outbound ? '<' : '>';
+                char o = args.Direction == TkeCommDir.OutBound ? '<' : '>';
 
                 // Bytes are logged as dash-separated hex, for example {0x02, 0x1F} gives "02-1F".
                 if (args.Buffer != null)

@@ -33,8 +33,8 @@ namespace Gurock.SmartInspect.SDK
         {
             foreach (var line in File.ReadAllLines(fileName))
             {
-                var parts = line.Split(new[] { '\t' }, 3);
-                if (parts.Length == 3)
+                var parts = line.Split('\t');
+                if (parts.Length >= 3)
                     _packets.Add(new LogEntry
                     {
                         Timestamp = DateTime.Parse(parts[0], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind),

@@ -1,5 +1,5 @@
 // Stand-in for the SmartInspect logging library (Gurock.SmartInspect); not the product itself.
-// It writes each log entry as one line of text, "timestamp<TAB>level<TAB>title", to the file that
+// It writes each log entry as one line of text, "timestamp<TAB>level<TAB>title[<TAB>exception]", to the file that
 // the file(filename="...") part of the connections string names. Other connections (the pipe to
 // a desktop viewer) are not rebuilt and are ignored.
 using System;
@@ -34,7 +34,7 @@ namespace Gurock.SmartInspect
             Enabled = true;
         }
 
-        internal void Write(Level level, string title)
+        internal void Write(Level level, string title, Exception e = null)
         {
             if (!Enabled || level < Level || Connections == null)
                 return;
@@ -42,7 +42,7 @@ namespace Gurock.SmartInspect
             if (!file.Success)
                 return;
             var path = file.Groups[1].Value;
-            var line = DateTime.Now.ToString("o") + "\t" + level + "\t" + Escape(title) + Environment.NewLine;
+            var line = DateTime.Now.ToString("o") + "\t" + level + "\t" + Escape(title) + (e == null ? "" : "\t" + Escape(e.ToString())) + Environment.NewLine;
             lock (_writeLock)
             {
                 var dir = Path.GetDirectoryName(Path.GetFullPath(path));
@@ -69,7 +69,7 @@ namespace Gurock.SmartInspect
         public void LogMessage(string title) => _parent.Write(Level.Message, title);
         public void LogWarning(string title) => _parent.Write(Level.Warning, title);
         public void LogError(string title) => _parent.Write(Level.Error, title);
-        public void LogException(string title, Exception e) => _parent.Write(Level.Error, title);
+        public void LogException(string title, Exception e) => _parent.Write(Level.Error, title, e);
     }
 
     public static class SiAuto

@@ -3,6 +3,7 @@ using PrilaRio.DNAFusion;
 using SmartInspectLogging;
 using System;
 using System.Linq;
+using TKE.Api;
 using TKEIntegration;
 
 namespace TKEService
@@ -178,8 +179,8 @@ namespace TKEService
             // Events with no remote host are not logged at all.
             if (args.RemoteHost != null)
             {
-                // '<' marks outbound traffic, '>' inbound.
-                char o = args.Direction == TkeCommDir.OutBound ? '<' : '>';
+                // '>' marks outbound traffic, '<' inbound, as the log analyzer reads them.
+                char o = args.Direction == TkeCommDir.OutBound ? '>' : '<';
 
                 // Bytes are logged as dash-separated hex, for example {0x02, 0x1F} gives "02-1F".
                 if (args.Buffer != null)

@@ -2,7 +2,7 @@
 -- Every table and column that the EF model (dnaModel) and the project's own SQL name.
 -- Create a database:  sqlite3 dna.db < 003_PrilaRioDataModel/schema.sql
 
-CREATE TABLE DNASettings (ID integer PRIMARY KEY AUTOINCREMENT, KeyName nvarchar(50), SettingName nvarchar(100),
+CREATE TABLE DNASettings (ID integer PRIMARY KEY AUTOINCREMENT, KeyName nvarchar(50) COLLATE NOCASE, SettingName nvarchar(100) COLLATE NOCASE,
   ValueSetting1 int NOT NULL DEFAULT 0, StringSetting1 nvarchar(255), StationName nvarchar(100), OperatorName nvarchar(100));
 CREATE TABLE ExtCardFormats (CredentialType int PRIMARY KEY, Description nvarchar(100), CardMask nvarchar(128),
   ParityMask1 nvarchar(128), ParityMask2 nvarchar(128), ParityMask3 nvarchar(128),

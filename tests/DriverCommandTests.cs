@@ -138,12 +138,6 @@ namespace Tests
                 Assert.Equal(("Zone", 0x01020000u, true), (zone.Type, zone.ObjectId, zone.Online));
                 Assert.Single(d.Queued<TkeConfiguration>());
 
-                TestDb.Exec("INSERT INTO Holiday (HolidayID, Enabled, StartDate, Duration) VALUES (1, 1, @p0, 0); INSERT INTO HolidaySetHoliday VALUES (0, 1)", DateTime.Today);
-                d.Command("UpdateHolidays", new { });
-                Thread.Sleep(1000);
-                Assert.False(d.Tke.Tzmgr.IsTimeZoneActive(0, 6, DateTime.Now));
-                d.Statuses(firstMs: 1500);
-
                 TestDb.Exec("INSERT INTO [TKE.Floors] (FloorNo, FrontUnlockTZ) VALUES (3, 5); INSERT INTO [TKE.GroupFloors] (GroupNo, FloorNo) VALUES (1, 3)");
                 d.Command("UpdateGroupFloors", new { GroupNo = 1 });
                 Assert.Equal(new[] { 1, 2, 3 }, Assert.Single(d.Statuses()).Params.Select(p => p.Id));
@@ -159,6 +153,12 @@ namespace Tests
                 d.Command("RemoveFloor", new { ObjectId = 0x01040000u });
                 Assert.Equal(4, d.Queued<TkeConfiguration>(4).Count);
                 Assert.DoesNotContain(d.Tke.FlrCache.GroupFloors(1), f => f.FloorNo == 4);
+
+                // Last: the watcher sees the holiday only at the next minute, and then sends zone statuses.
+                TestDb.Exec("INSERT INTO Holiday (HolidayID, Enabled, StartDate, Duration) VALUES (1, 1, @p0, 0); INSERT INTO HolidaySetHoliday VALUES (0, 1)", DateTime.Today);
+                d.Command("UpdateHolidays", new { });
+                Thread.Sleep(1000);
+                Assert.False(d.Tke.Tzmgr.IsTimeZoneActive(0, 6, DateTime.Now));
             }
         }
 

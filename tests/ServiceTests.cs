@@ -90,10 +90,11 @@ namespace Tests
                 return Output.Any(line);
             }
 
-            public void Interrupt()
+            /// <summary>Ctrl+C; true when the program has ended within 10 s.</summary>
+            public bool Interrupt()
             {
                 Process.Start("kill", "-INT " + Process.Id).WaitForExit();
-                Process.WaitForExit(10000);
+                return Process.WaitForExit(10000);
             }
 
             public void Dispose()
@@ -124,8 +125,9 @@ namespace Tests
                     group.Process.StandardInput.WriteLine("0A-00-00-00-02-00-01-01-02-01-01");
                     Assert.True(dna.Saw(l => l.StartsWith("status") && l.Contains("\"Type\":\"Kiosk\"") && l.Contains("\"Online\":true")));
                     Assert.True(group.Saw(l => l.StartsWith("received") && l.Contains("-03-00-01-01-02-01-")));
+                    Assert.True(dna.Process.WaitForExit(25000));   // its --seconds are up
                 }
-                service.Interrupt();
+                Assert.True(service.Interrupt());
                 Assert.Contains("Stopped.", service.Output);
             }
 

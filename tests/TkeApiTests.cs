@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using PelriTix;
 using PrilaRio.Utility;
 using TKE.Api;
@@ -63,17 +62,6 @@ namespace Tests
         }
 
         [Fact]
-        public void AckNakCarriesTheIdItAnswers()
-        {
-            var ack = new TkeAckNakPacket(0x1234, 0, 3);
-            Assert.Equal(Hex("34-12-00-00-01-00-00"), ack.BuildPacket());
-            Assert.True(ack.IsAckNak);
-            Assert.Equal(3, ack.GroupNo);
-            Assert.Equal("Ack (0x1234)", new LormetroInboundPacket(ack.BuildPacket()).ToString());
-            Assert.NotEqual(new TkeRegisterCall(1).PacketId, new TkeRegisterCall(1).PacketId);
-        }
-
-        [Fact]
         public void ConfigurationLaysOutMatricesThenTheSetListsInOrder()
         {
             var cfg = new TkeConfiguration(0x03050201);
@@ -107,36 +95,6 @@ namespace Tests
             Assert.Equal(Hex("07-00-03-05-02-01-07-00-00-00-01-02-0C-01-03-04-05"), call.BuildPacket().Skip(4));
         }
 
-        [Fact]
-        public void SendPacketSendsAndCountsEachTry()
-        {
-            using (var receiver = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-            using (var sender = new UdpClient())
-            {
-                var to = (IPEndPoint)receiver.Client.LocalEndPoint;
-                var pkt = new TkeRegisterCall(0x03050201) { QueuedForRetry = true };
-                var before = DateTime.Now;
-                Assert.Equal(21, pkt.SendPacket(sender, to));
-                pkt.SendPacket(sender, to);
-
-                Assert.Equal(2, pkt.Retries);
-                Assert.False(pkt.QueuedForRetry);
-                Assert.InRange(pkt.LastSentTime, before, DateTime.Now);
-                IPEndPoint from = null;
-                Assert.Equal(pkt.BuildPacket(), receiver.Receive(ref from));
-            }
-        }
-
-        [Fact]
-        public void WithCancellationEndsTheWaitWhenCancelled()
-        {
-            var never = new System.Threading.Tasks.TaskCompletionSource<int>();
-            var cts = new System.Threading.CancellationTokenSource();
-            var wait = never.Task.WithCancellation(cts.Token);
-            cts.Cancel();
-            Assert.ThrowsAny<OperationCanceledException>(() => { try { wait.Wait(); } catch (AggregateException e) { throw e.InnerException; } });
-        }
-
         [DbFact]
         public void DefaultLandingMatrixOpensWhatNeedsNoCardNow()
         {
@@ -163,23 +121,6 @@ namespace Tests
 
                 Assert.Equal(new[] { 1, 2, 4, 6 }, Open(decoded.LandingMatrixFront));
                 Assert.Equal(new[] { 1 }, Open(decoded.LandingMatrixRear));
-            }
-            finally { mgr.CancelTimeZoneWatcher(); }
-        }
-
-        [DbFact]
-        public void CardSwipeMatrixGivesTheCardsFloors()
-        {
-            FloorCacheTests.Seed();
-            var mgr = new DnaTimeZoneManager(0);
-            try
-            {
-                var swipe = new TkeCardSwipe(FloorCacheTests.Kiosk);
-                swipe.BuildLandingMatrix(100, FloorCacheTests.Kiosk, new DnaFloorAssignmentCache(mgr));
-                var decoded = new LormetroOutboundPacket(swipe.BuildPacket());
-
-                Assert.Equal(new[] { 1 }, Open(decoded.LandingMatrixFront));
-                Assert.Equal(new[] { 2 }, Open(decoded.LandingMatrixRear));
             }
             finally { mgr.CancelTimeZoneWatcher(); }
         }

@@ -33,7 +33,7 @@ namespace PrilaRio.Utility
                 var takenBitLengths = new Dictionary<int, int>();
 
                 // Check for explicitly assigned card formats.
-                var refinedFmts = db.DNASettings.Where(s => s.SettingName.StartsWith("DEDSwipe_FMT") && s.KeyName == "TKE").ToList();
+                var refinedFmts = db.DNASettings.Where(s => s.SettingName.StartsWith("DEDSwipe_Fmt") && s.KeyName == "TKE").ToList();
 
                 foreach (var fmt in refinedFmts)
                 {

@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: the DNA database is a SQLite file reached through EF6's SQLite provider.
 // This adds what SQL Server has and SQLite lacks for the project's own SQL: the GETDATE() and LEN()
-// functions, and an EF6 command interceptor (configured in App.config) that lets the SQL Server-only
+// functions, a CHARINDEX() that ignores case as SQL Server's does (the provider writes StartsWith
+// with it), and an EF6 command interceptor (configured in App.config) that lets the SQL Server-only
 // schema batches (IF NOT EXISTS ... BEGIN ALTER ..., DECLARE @... ALTER ...) pass as done, since
 // schema.sql already holds what they add. All other SQL runs on SQLite as written.
 using System;
@@ -27,17 +28,25 @@ namespace SqlServerStandIn
         public override object Invoke(object[] args) => args[0] is DBNull || args[0] == null ? (object)DBNull.Value : Convert.ToString(args[0]).TrimEnd(' ').Length;
     }
 
+    [SQLiteFunction(Name = "CHARINDEX", Arguments = 2, FuncType = FunctionType.Scalar)]
+    public class CharIndexFunction : SQLiteFunction
+    {
+        // SQL Server compares text without regard to case; SQLite's own CHARINDEX does not.
+        public override object Invoke(object[] args) => args[0] is DBNull || args[1] is DBNull ? (object)DBNull.Value : Convert.ToString(args[1]).IndexOf(Convert.ToString(args[0]), StringComparison.OrdinalIgnoreCase) + 1;
+    }
+
     public static class SqlServerFunctions
     {
         private static bool _registered;
 
-        /// <summary>Makes GETDATE() and LEN() known to every SQLite connection opened after this.</summary>
+        /// <summary>Makes GETDATE(), LEN() and CHARINDEX() known to every SQLite connection opened after this.</summary>
         public static void Register()
         {
             if (_registered)
                 return;
             SQLiteFunction.RegisterFunction(typeof(GetDateFunction));
             SQLiteFunction.RegisterFunction(typeof(LenFunction));
+            SQLiteFunction.RegisterFunction(typeof(CharIndexFunction));
             _registered = true;
         }
     }

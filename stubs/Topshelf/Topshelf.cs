@@ -1,6 +1,7 @@
 // Stand-in for the Topshelf service host; not the product itself. It runs the service as a console
-// program: HostFactory.Run builds the service, starts it, waits for Ctrl+C (SIGINT) or SIGTERM and
-// stops it.
+// program: HostFactory.Run builds the service, starts it, waits for Ctrl+C (SIGINT) or SIGTERM, stops
+// it and ends the process (Mono's messaging over RabbitMQ leaves foreground threads that would keep
+// it up; MSMQ leaves none).
 // Installing as a system service (and RunAsPrompt's account) is not rebuilt.
 using System;
 using Mono.Unix;
@@ -10,7 +11,7 @@ namespace Topshelf
 {
     public static class HostFactory
     {
-        /// <summary>Runs the configured service until Ctrl+C (or SIGTERM); returns 0.</summary>
+        /// <summary>Runs the configured service until Ctrl+C (or SIGTERM), then ends the process with 0.</summary>
         public static int Run(Action<HostConfigurator> configure)
         {
             var host = new HostConfigurator();
@@ -22,6 +23,7 @@ namespace Topshelf
             UnixSignal.WaitAny(signals);
             host.Runner.Stop();
             Console.WriteLine("Stopped.");
+            Environment.Exit(0);
             return 0;
         }
     }

@@ -87,6 +87,10 @@ namespace Tests
             Assert.True(enc.Decode(1579777UL, ref card, ref fac));
             Assert.False(enc.Decode(1579776UL, ref card, ref fac));
             Assert.False(enc.Decode("181b00", ref card, ref fac));
+            // A 65-bit mask's hex carries a leading "01"; the 16 digits after it all count.
+            var wide = new CardEncoder("X" + new string('F', 8) + new string('C', 56), "", "", "");
+            Assert.True(wide.Decode(wide.EncodeHex(123456, 0xAB), ref card, ref fac));
+            Assert.Equal((123456UL, 0xABUL), (card, fac));
 
             var fixedBits = new CardEncoder("1CCCC0", "", "", "");
             Assert.Equal(32UL, fixedBits.Encode(0, 0));

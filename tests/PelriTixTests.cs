@@ -125,6 +125,7 @@ namespace Tests
             using (var form = new frmMain())
             {
                 var log = Ui.Get<TextBox>(form, "txtLog");
+                Ui.Call(form, "btnCopyToClipboard_Click");   // an empty log: nothing to copy
                 log.Text = "first line\r\nsecond line";
                 Assert.Equal("2 lines", Ui.Get<Label>(form, "lblLineCount").Text);
 

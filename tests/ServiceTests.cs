@@ -114,6 +114,7 @@ namespace Tests
                 INSERT INTO [TKE.GroupFloors] (GroupNo, FloorNo) VALUES (1, 1);
                 INSERT INTO [TKE.Kiosk] (GroupNo, FloorNo, KioskNo, Location, IsInbound, DedObjectNumber) VALUES (1, 1, 2, 1, 1, 16843265);");
             var dir = TestDb.Dir;
+            var log = Path.Combine(dir, @"Fabrikam Security, Inc\ACS\Log Files", "ACS.sil");
             using (var service = new Program("007_TKEService", "TKEService.exe", dir))
             {
                 Assert.True(service.Saw(l => l.StartsWith("Running")));
@@ -122,6 +123,8 @@ namespace Tests
                 {
                     Assert.True(dna.Saw(l => l.StartsWith("status") && l.Contains("\"Type\":\"Group\"") && l.Contains("\"Online\":true")));
                     Assert.True(group.Saw(l => l.StartsWith("received") && l.Contains("-04-00-01-01-02-01-07-00-00-00")));
+                    // The driver may send before its receive loop is up; what the group sends before that is lost.
+                    Assert.True(SpinWait.SpinUntil(() => { Thread.Sleep(100); return File.ReadAllText(log).Contains("Beginning Receive Loop"); }, 15000));
                     group.Process.StandardInput.WriteLine("0A-00-00-00-02-00-01-01-02-01-01");
                     Assert.True(dna.Saw(l => l.StartsWith("status") && l.Contains("\"Type\":\"Kiosk\"") && l.Contains("\"Online\":true")));
                     Assert.True(group.Saw(l => l.StartsWith("received") && l.Contains("-03-00-01-01-02-01-")));
@@ -131,7 +134,6 @@ namespace Tests
                 Assert.Contains("Stopped.", service.Output);
             }
 
-            var log = Path.Combine(dir, @"Fabrikam Security, Inc\ACS\Log Files", "ACS.sil");
             using (var file = new LogFile(log))
             {
                 var titles = file.OfType<LogEntry>().Select(e => e.Title).ToList();

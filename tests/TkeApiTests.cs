@@ -88,6 +88,7 @@ namespace Tests
             Assert.Equal(new byte[] { 4, 0, 3, 5, 2, 1, 4, 3, 2, 1, 1 }, bytes.Skip(4).Take(11));
             Assert.Equal(9, bytes[47]);
             var decoded = new LormetroOutboundPacket(bytes);
+            Assert.Equal(0x03050201u, decoded.ObjectId);
             Assert.Equal(new[] { 1 }, Open(decoded.LandingMatrixFront));
             Assert.Equal(new[] { 128 }, Open(decoded.LandingMatrixRear));
 

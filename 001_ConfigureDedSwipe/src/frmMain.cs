@@ -93,6 +93,10 @@ namespace ConfigureDedSwipe
             if ((!(rsDedSwipeFormats == null)) && (!rsDedSwipeFormats.EOF))
             {
                 chkNormalizeDedSwipes.Checked = Convert.ToBoolean(rsDedSwipeFormats.Fields["ValueSetting1"].Value);
+            }
+
+            if (rsDedSwipeFormats != null)
+            {
                 rsDedSwipeFormats.Close();
             }
         }

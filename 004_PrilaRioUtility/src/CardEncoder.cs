@@ -334,11 +334,11 @@ namespace PrilaRio.Utility
         {
             var rc = true;
 
-            // Input longer than 16 digits keeps only its last 15 characters, which drops a leading
+            // Input longer than 16 digits keeps only its last 16 characters, which drops a leading
             // high-bit marker such as the "01" prefix from EncodeHex. ulong.Parse throws on
-            // non-hex input or on overflow.
+            // non-hex input.
             if (hexString.Length > 16)
-                hexString = hexString.Substring(hexString.Length - 15);
+                hexString = hexString.Substring(hexString.Length - 16);
 
             var bits = ulong.Parse(hexString, NumberStyles.HexNumber);
 

@@ -351,6 +351,7 @@ namespace PrilaRio.Utility
         {
             lock (_accessLock)
             {
+                AssignmentsLoaded = false;
                 if (Floorassignments != null)
                 {
                     Floorassignments.Clear();

@@ -71,25 +71,32 @@ namespace PrilaRio.Utility
                                where h.StartDate >= startDate && h.Enabled == 1
                                select new { hs.HolidaySet, h.HolidayID, h.Enabled, h.StartDate, h.Duration };
 
-                _holidays.Clear();
+                // The lists are built apart and then swapped in, so the watcher never reads a
+                // list that is being filled.
+                var loaded = new Dictionary<int, List<DateTime>>();
 
                 foreach (var h in holidays)
                 {
-                    if (!_holidays.ContainsKey(h.HolidaySet))
+                    if (!loaded.ContainsKey(h.HolidaySet))
                     {
-                        _holidays[h.HolidaySet] = new List<DateTime>();
+                        loaded[h.HolidaySet] = new List<DateTime>();
                     }
 
                     var dt = h.StartDate ?? DateTime.MinValue;
                     // Counts holiday rows, not days, so a three-day holiday adds one.
                     loadCount++;
-                    _holidays[h.HolidaySet].Add(dt);
+                    loaded[h.HolidaySet].Add(dt);
 
                     // Duration counts the extra days after the start: a start on day D with
                     // Duration 2 stores D, D+1 and D+2.
                     for (var i = 0; i < h.Duration; i++)
-                        _holidays[h.HolidaySet].Add(dt.AddDays(i + 1));
+                        loaded[h.HolidaySet].Add(dt.AddDays(i + 1));
                 }               
+
+                foreach (var set in _holidays.Keys.Except(loaded.Keys))
+                    _holidays.TryRemove(set, out _);
+                foreach (var kvp in loaded)
+                    _holidays[kvp.Key] = kvp.Value;
             }
 
             SiLogger.LogMessage($"Holidays loaded. Total of {loadCount} holidays being monitored.");
@@ -115,7 +122,7 @@ namespace PrilaRio.Utility
                     var key = DnaTimeZone.MakeKey(setNo, tzNo);
                     // For a key not yet cached, IsTimeZoneActive returns false, so wasActive
                     // becomes true and the signal fires only if the new zone is inactive.
-                    var wasActive = _timeZones.ContainsKey(key) ? _timeZones[key].IsTimeZoneActive(DateTime.Now, false) : !IsTimeZoneActive(key, DateTime.Now);
+                    var wasActive = _timeZones.TryGetValue(key, out var cached) ? cached.IsTimeZoneActive(DateTime.Now, false) : !IsTimeZoneActive(key, DateTime.Now);
 
                     // Loads the time zone into existing cache. Replaces if already present.
                     _timeZones[key] = new DnaTimeZone(setNo, tzNo);
@@ -159,6 +166,7 @@ namespace PrilaRio.Utility
                 // Start Watching Schedules.
                 if (!_watchIsRunning && _timeZones.Count > 0)
                 {
+                    _watchIsRunning = true;
                     WatchTimeZones(_cts.Token);
                 }
 
@@ -178,16 +186,16 @@ namespace PrilaRio.Utility
         {
             var isActive = false;
 
-            if (_timeZones.ContainsKey(tzKey))
+            if (_timeZones.TryGetValue(tzKey, out var zone))
             {
                 var isHoliday = false;
 
-                if (_holidays.ContainsKey(holidaySet))
+                if (_holidays.TryGetValue(holidaySet, out var days))
                 {
-                    isHoliday = _holidays[holidaySet].Any(h => h.Date == time.Date);
+                    isHoliday = days.Any(h => h.Date == time.Date);
                 }
 
-                isActive = _timeZones[tzKey].IsTimeZoneActive(time, isHoliday);
+                isActive = zone.IsTimeZoneActive(time, isHoliday);
             }
 
             return isActive;
@@ -206,8 +214,6 @@ namespace PrilaRio.Utility
         {
             Task.Run(() =>
             {
-                _watchIsRunning = true;
-
                 // Create a local copy of the tz statuses.
                 var tzisActive = new Dictionary<UInt32, bool>();
 

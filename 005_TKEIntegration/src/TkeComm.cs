@@ -91,9 +91,9 @@ namespace TKEIntegration
             if (LogGroupUpdates)
                 LogCommMessage($"UpdateGroupMaster({groupNo},{address.ToString()})");
 
-            if (!_groups.ContainsKey(groupNo) || (_groups.ContainsKey(groupNo) && !_groups[groupNo].Address.Equals(address)))
+            if (!_groups.TryGetValue(groupNo, out var group) || !group.Address.Equals(address))
             {
-                _groups[groupNo] = new GroupStatus((byte)groupNo, address);
+                group = _groups[groupNo] = new GroupStatus((byte)groupNo, address);
                 if (!ReceiveLoopRunning)
                 {
                     ReceiveLoopRunning = true;
@@ -107,7 +107,7 @@ namespace TKEIntegration
                     Online = true
                 });
             }
-            _groups[groupNo].LastHeartBeat = DateTime.Now;
+            group.LastHeartBeat = DateTime.Now;
         }
 
         public List<GroupStatus> ActiveGroups()
@@ -153,7 +153,7 @@ namespace TKEIntegration
                     {
                         udpSend.EnableBroadcast = true;
                         udpSend.MulticastLoopback = false;
-                        var nextHeartBeat = 0;
+                        var nextHeartBeat = Environment.TickCount;
 
                         while (!_cancelBroadcast.IsCancellationRequested)
                         {
@@ -221,7 +221,8 @@ namespace TKEIntegration
                                             }
                                 }
 
-                                if (Environment.TickCount > nextHeartBeat)
+                                // The difference stays right when the tick count wraps past int.MaxValue.
+                                if (Environment.TickCount - nextHeartBeat >= 0)
                                 {
                                     nextHeartBeat = Environment.TickCount + PollMs;
                                     if (heartbeatCounter++ < 60)
@@ -264,8 +265,7 @@ namespace TKEIntegration
                             }
                             catch (Exception ex)
                             {
-                                LogCommMessage($"Send loop canceled: {ex.Message}");
-                                break;
+                                LogCommMessage($"Send loop error: {ex.Message}");
                             }
                         }
 
@@ -377,7 +377,7 @@ namespace TKEIntegration
                                             inPkt.CardNumber = _userCards[inPkt.UserID];
                                             _userCards.TryRemove(inPkt.UserID, out _);
                                         }
-                                        Msmq.SendEvent(new DnaEvent(inPkt));
+                                        Msmq.SendEvent(new DnaEvent(inPkt)).Dispose();
                                     }
                                         break;
                                     case TkePacketType.DedCardSwipe:

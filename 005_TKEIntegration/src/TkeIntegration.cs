@@ -132,14 +132,17 @@ namespace TKEIntegration
             {
                 try
                 {
-                    // Throws if this thread does not own the mutex; _mutex is cleared only after a
-                    // successful release.
+                    // Throws if this thread does not own the mutex; the handle is closed either way.
                     _mutex.ReleaseMutex();
-                    _mutex = null;
                 }
                 catch (Exception ex)
                 {
                     SiLogger.LogException("Shutting down - Releasing Mutex", ex);
+                }
+                finally
+                {
+                    _mutex.Dispose();
+                    _mutex = null;
                 }
             }
         }

@@ -38,7 +38,7 @@ namespace PelriTix
 
             if (packet.Length > 7)
             {
-                ObjectId = BitConverter.ToUInt32(packet, 6);
+                ObjectId = ExtractObjectId(packet, 6);
                 LandingMatrixFront = new BitArray(128);
                 LandingMatrixRear = new BitArray(128);
             }

@@ -120,7 +120,12 @@ namespace PelriTix
 
         private void btnCopyToClipboard_Click(object sender, EventArgs e)
         {
-            // With nothing selected the whole log is copied; otherwise only the selection.
+            // With nothing selected the whole log is copied; otherwise only the selection. An
+            // empty log has nothing to copy.
+            if (txtLog.TextLength == 0)
+            {
+                return;
+            }
             if (txtLog.SelectionLength == 0)
             {
                 Clipboard.SetText(txtLog.Text);
@@ -545,8 +550,8 @@ namespace PelriTix
                     // decode the acknowledged Inbound packets.
                     UInt32 packetsAnalyzed = 0;
                     UInt32 totalAcknowledgeTime = 0;
-                    // 999 is only the starting minimum. With no acknowledged packets the report
-                    // shows Min 999, Max 0 and Avg 0.
+                    // 999 stands until the first acknowledged packet replaces it. With no
+                    // acknowledged packets the report shows Min 999, Max 0 and Avg 0.
                     UInt32 minTime = 999;
                     UInt32 maxTime = 0;
 
@@ -558,7 +563,7 @@ namespace PelriTix
 
                     foreach (InBoundPacket p in inboundAcked)
                     {
-                        if (p.ElapsedMs < minTime) minTime = p.ElapsedMs;
+                        if (packetsAnalyzed == 0 || p.ElapsedMs < minTime) minTime = p.ElapsedMs;
                         if (p.ElapsedMs > maxTime) maxTime = p.ElapsedMs;
 
                         packetsAnalyzed++;
@@ -584,7 +589,7 @@ namespace PelriTix
 
                     foreach (InBoundPacket p in outboundAcked)
                     {
-                        if (p.ElapsedMs < minTime) minTime = p.ElapsedMs;
+                        if (packetsAnalyzed == 0 || p.ElapsedMs < minTime) minTime = p.ElapsedMs;
                         if (p.ElapsedMs > maxTime) maxTime = p.ElapsedMs;
 
                         packetsAnalyzed++;

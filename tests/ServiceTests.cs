@@ -78,8 +78,8 @@ namespace Tests
                 {
                     WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
                 });
-                Process.OutputDataReceived += (s, e) => { if (e.Data != null) Output.Enqueue(e.Data); };
-                Process.BeginOutputReadLine();
+                // A thread of its own: Mono's BeginOutputReadLine waits on a pool thread, which may not come in time.
+                new Thread(() => { for (var l = Process.StandardOutput.ReadLine(); l != null; l = Process.StandardOutput.ReadLine()) Output.Enqueue(l); }) { IsBackground = true }.Start();
             }
 
             public bool Saw(Func<string, bool> line, int ms = 15000)

@@ -115,7 +115,7 @@ namespace Tests
                 INSERT INTO [TKE.Kiosk] (GroupNo, FloorNo, KioskNo, Location, IsInbound, DedObjectNumber) VALUES (1, 1, 2, 1, 1, 16843265);");
             var dir = TestDb.Dir;
             var log = Path.Combine(dir, @"Fabrikam Security, Inc\ACS\Log Files", "ACS.sil");
-            using (var service = new Program("007_TKEService", "TKEService.exe", dir))
+            using (var service = new Program("TKEService", "TKEService.exe", dir))
             {
                 Assert.True(service.Saw(l => l.StartsWith("Running")));
                 using (var dna = new Program(Path.Combine("stubs", "DnaFusion"), "DnaFusion.exe", dir, "CardSwipe '{\"ObjectId\":16843265,\"UserId\":7,\"CardId\":100,\"CardNumber\":12345}' --seconds 25"))

@@ -1,6 +1,6 @@
 -- The DNA database as the driver and its tools use it, in its plainest working form (SQLite).
 -- Every table and column that the EF model (dnaModel) and the project's own SQL name.
--- Create a database:  sqlite3 dna.db < 003_PrilaRioDataModel/schema.sql
+-- Create a database:  sqlite3 dna.db < PrilaRioDataModel/schema.sql
 
 CREATE TABLE DNASettings (ID integer PRIMARY KEY AUTOINCREMENT, KeyName nvarchar(50) COLLATE NOCASE, SettingName nvarchar(100) COLLATE NOCASE,
   ValueSetting1 int NOT NULL DEFAULT 0, StringSetting1 nvarchar(255), StationName nvarchar(100), OperatorName nvarchar(100));

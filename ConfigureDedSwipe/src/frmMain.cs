@@ -49,8 +49,8 @@ namespace ConfigureDedSwipe
             {
                 // Bit Length is the number of characters in CardMask, one per bit, so a
                 // 26-character mask shows 26.
-                int value = rsDedSwipeFormats.Fields["CardMask"].Value.ToString().Length;
-                string[] formatRow = new string[4] { rsDedSwipeFormats.Fields["CredentialType"].Value.ToString(), value.ToString(), rsDedSwipeFormats.Fields["Description"].Value.ToString(), rsDedSwipeFormats.Fields["CardMask"].Value.ToString() };
+                int bitLength = rsDedSwipeFormats.Fields["CardMask"].Value.ToString().Length;
+                string[] formatRow = new string[4] { rsDedSwipeFormats.Fields["CredentialType"].Value.ToString(), bitLength.ToString(), rsDedSwipeFormats.Fields["Description"].Value.ToString(), rsDedSwipeFormats.Fields["CardMask"].Value.ToString() };
                 ListViewItem lvi = new ListViewItem(formatRow);
                 lvCardFormats.Items.Add(lvi);
 

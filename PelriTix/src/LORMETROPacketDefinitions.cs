@@ -198,29 +198,29 @@ namespace PelriTix
 
         public bool IsElevator()
         {
-            // Kiosk byte 0xFF marks an elevator object, matching the "E-" form in
+            // Landing byte 0xFF marks an elevator object, matching the "E-" form in
             // ObjectIdToString.
-            UInt32 kioskID = (this.ObjectId & 0x00ff0000) >> 16;
-            return (kioskID == 0xff);
+            UInt32 landing = (this.ObjectId & 0x00ff0000) >> 16;
+            return (landing == 0xff);
         }
 
         string ObjectIdToString()
         {
-            // Layout: group in byte 3, kiosk in byte 2, landing in byte 1, and the lowest bit
-            // picks the side (1 for F, else R). 0x03FF0501 gives "E-3.5:F"; 0x03020500 gives
+            // Layout: group in byte 3, landing in byte 2, kiosk or car in byte 1, and the lowest
+            // bit picks the side (1 for F, else R). 0x03FF0501 gives "E-3.5:F"; 0x03020500 gives
             // "K-3.2.5:R".
             UInt32 group = (this.ObjectId & 0xFF000000) >> 24;
-            UInt32 kiokNo = (this.ObjectId &   0x00FF0000) >> 16;
-            UInt32 landing = (this.ObjectId & 0x0000FF00) >> 8;
+            UInt32 landing = (this.ObjectId &   0x00FF0000) >> 16;
+            UInt32 itemId = (this.ObjectId & 0x0000FF00) >> 8;
             char side = ((this.ObjectId & 0x01 ) == 1) ? 'F' : 'R';
            
-            if(kiokNo == 0xff)
+            if(landing == 0xff)
             { 
-                return String.Format("E-{0}.{1}:{2}", group, landing, side);
+                return String.Format("E-{0}.{1}:{2}", group, itemId, side);
             }
             else
             {
-                return String.Format("K-{0}.{1}.{2}:{3}", group, kiokNo, landing, side);
+                return String.Format("K-{0}.{1}.{2}:{3}", group, landing, itemId, side);
             }
         }
 

@@ -108,18 +108,18 @@ namespace PelriTix
         public string ObjectIdToString()
         {
             uint groupNo = (ObjectId & 0xFF000000) >> 24;
-            uint carNo = (ObjectId & 0xFF0000) >> 16;
-            uint doorNo = (ObjectId & 0x0000FF00) >> 8;
+            uint landing = (ObjectId & 0xFF0000) >> 16;
+            uint itemId = (ObjectId & 0x0000FF00) >> 8;
             // Only bit 0 decides the side: set means F, clear means R.
             char side = (ObjectId & 0x00000001) == 0x00000001 ? 'F' : 'R';
 
-            // A car number of 0xFF selects the short form, e.g. 0x02FF0301 gives "E-2.3:F".
-            if (carNo == 0xFF)
+            // A landing of 0xFF (an elevator) selects the short form, e.g. 0x02FF0301 gives "E-2.3:F".
+            if (landing == 0xFF)
             {
-                return String.Format("E-{0}.{1}:{2}", groupNo, doorNo, side);
+                return String.Format("E-{0}.{1}:{2}", groupNo, itemId, side);
             }
 
-            return String.Format("K-{0}.{1}.{2}:{3}", groupNo, carNo, doorNo, side);
+            return String.Format("K-{0}.{1}.{2}:{3}", groupNo, landing, itemId, side);
         }
 
     }

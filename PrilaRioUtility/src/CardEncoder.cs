@@ -129,7 +129,7 @@ namespace PrilaRio.Utility
         private void ParseCardMask(string cardMaskStr)
         {
             //  parse mask from right-to-left
-            var z = 0;
+            var bitPos = 0;
 
             foreach (var maskChr in cardMaskStr.Reverse())
             {
@@ -138,36 +138,36 @@ namespace PrilaRio.Utility
                     case 'C':
                         //  card number bit
                         if (_cardMask == 0)
-                            _cardShift = z;
+                            _cardShift = bitPos;
                         
-                        _cardMask |= ((ulong)0x1 << z);
+                        _cardMask |= ((ulong)0x1 << bitPos);
 
                         break;
 
                     case 'F':
                         //  facility code bit
                         if (_facCodeMask == 0)
-                            _facCodeShift = z;
+                            _facCodeShift = bitPos;
 
-                        _facCodeMask |= ((ulong)0x1 << z);
+                        _facCodeMask |= ((ulong)0x1 << bitPos);
 
                         break;
 
                     case '1':
                         //  fixed bit ON
-                        _fixedOnBits |= ((ulong)0x1 << z);
+                        _fixedOnBits |= ((ulong)0x1 << bitPos);
                         break;
 
                     case '0':
                         //  fixed bit OFF
-                        _fixedOffBits &= ~((ulong)0x1 << z);
+                        _fixedOffBits &= ~((ulong)0x1 << bitPos);
                         break;
                 }
 
-                z++;
+                bitPos++;
             }
 
-            _totalBits = (uint)z;
+            _totalBits = (uint)bitPos;
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace PrilaRio.Utility
             ulong parityBit = 0;
             var parityType = Parity.Even;
 
-            var z = 0;
+            var bitPos = 0;
 
             foreach (var maskChr in parityMaskStr.Reverse())
             {
@@ -192,8 +192,8 @@ namespace PrilaRio.Utility
                         //  record parity type and bit position
                         if (parityBit == 0)
                         {
-                            if (z > 0)
-                                parityBit = (ulong) 0x1 << z;
+                            if (bitPos > 0)
+                                parityBit = (ulong) 0x1 << bitPos;
                             else
                                 parityBit = 0x1;
                         }
@@ -204,11 +204,11 @@ namespace PrilaRio.Utility
 
                     case 'P':
                         //  bit covered by the parity
-                        parityMask |= ((ulong)0x1 << z);
+                        parityMask |= ((ulong)0x1 << bitPos);
                         break;
                 }
 
-                z++;
+                bitPos++;
             }
 
             //  add parity rule

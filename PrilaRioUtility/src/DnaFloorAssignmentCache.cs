@@ -234,7 +234,7 @@ namespace PrilaRio.Utility
         /// is cleared when some assignment gives that landing an active time zone, so false means
         /// the card may reach it now.
         /// </summary>
-        public void GetCardLandingMatrix(int keycarId, uint kioskId, out BitArray FrontMatrix, out BitArray RearMatrix)
+        public void GetCardLandingMatrix(int keycardId, uint kioskId, out BitArray FrontMatrix, out BitArray RearMatrix)
         {
             FrontMatrix = new BitArray(129, true);
             RearMatrix = new BitArray(129, true);
@@ -246,7 +246,7 @@ namespace PrilaRio.Utility
             {
                 // The lock is re-entrant for this thread, so calling AssignedFloors while holding
                 // it does not deadlock.
-                List<FloorAssignments> fa = AssignedFloors(keycarId, kioskId);
+                List<FloorAssignments> fa = AssignedFloors(keycardId, kioskId);
                 // A null list means the card is in no group, so both masks stay all true.
                 if (fa != null)
                 {

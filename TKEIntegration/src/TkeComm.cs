@@ -296,16 +296,15 @@ namespace TKEIntegration
                             try
                             {
                                 SiLogger.LogMessage("ReceiveLoop: Waiting...");
-                                var x = await udpRecv.ReceiveAsync().WithCancellation(_cancelBroadcast.Token);
-                                var len = x.Buffer.Length;
-                                SiLogger.LogMessage($"ReceiveLoop: Done Waiting...Size is: {len}");
+                                var received = await udpRecv.ReceiveAsync().WithCancellation(_cancelBroadcast.Token);
+                                SiLogger.LogMessage($"ReceiveLoop: Done Waiting...Size is: {received.Buffer.Length}");
 
-                                var inPkt = new TkeInboundPacket(x.Buffer);
+                                var inPkt = new TkeInboundPacket(received.Buffer);
                                 DoLogCommunications(new TkeCommunicationsArgs
                                 {
-                                    RemoteHost = x.RemoteEndPoint,
+                                    RemoteHost = received.RemoteEndPoint,
                                     packet = inPkt,
-                                    Buffer = x.Buffer
+                                    Buffer = received.Buffer
                                 });
 
                                 // Just automatically ACK everything.
@@ -430,19 +429,19 @@ namespace TKEIntegration
                         {
                             try
                             {
-                                var x = await udpBroadcast.ReceiveAsync().WithCancellation(_cancelBroadcast.Token);
+                                var received = await udpBroadcast.ReceiveAsync().WithCancellation(_cancelBroadcast.Token);
 
-                                if (x.Buffer != null && x.Buffer.Length > 2)
+                                if (received.Buffer != null && received.Buffer.Length > 2)
                                 {
-                                    int groupNumber = x.Buffer[2];
-                                    UpdateGroupMaster(groupNumber, x.RemoteEndPoint.Address);
+                                    int groupNumber = received.Buffer[2];
+                                    UpdateGroupMaster(groupNumber, received.RemoteEndPoint.Address);
                                 }
 
                                 if (LogHeartBeats && OnLogCommunications != null)
                                     OnLogCommunications(this, new TkeCommunicationsArgs
                                     {
-                                        RemoteHost = x.RemoteEndPoint,
-                                        Buffer = x.Buffer
+                                        RemoteHost = received.RemoteEndPoint,
+                                        Buffer = received.Buffer
                                     });
                             }
                             catch (OperationCanceledException)

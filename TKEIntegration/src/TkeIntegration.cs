@@ -583,12 +583,12 @@ namespace TKEIntegration
                         SiLogger.LogMessage("Received Status Request for Group {0}", val.ObjectId.GroupNo());
                         List<ParamClass> lstParms = new List<ParamClass>();
                         int groupNo = val.ObjectId.GroupNo();
-                        uint komPath = groupNo.MakeGroupKey();
+                        uint groupKey = groupNo.MakeGroupKey();
                         // Kiosks of the group are sent one message each, while group, elevator and
                         // floor status go together in one combined message.
-                        SendKioskStatus(komPath);
+                        SendKioskStatus(groupKey);
                         SendGroupStatus(groupNo, lstParms);
-                        SendElevatorStatus(komPath, lstParms);
+                        SendElevatorStatus(groupKey, lstParms);
                         SendFloorStatus(groupNo, 0, lstParms);
                         if (lstParms.Count > 0)
                         {

@@ -180,12 +180,12 @@ namespace TKEService
             if (args.RemoteHost != null)
             {
                 // '>' marks outbound traffic, '<' inbound, as the log analyzer reads them.
-                char o = args.Direction == TkeCommDir.OutBound ? '>' : '<';
+                char direction = args.Direction == TkeCommDir.OutBound ? '>' : '<';
 
                 // Bytes are logged as dash-separated hex, for example {0x02, 0x1F} gives "02-1F".
                 if (args.Buffer != null)
                 {
-                    SiLogger.LogMessage("{0}[{1}] {2}", o, args.RemoteHost.Address.ToString(),
+                    SiLogger.LogMessage("{0}[{1}] {2}", direction, args.RemoteHost.Address.ToString(),
                         BitConverter.ToString(args.Buffer));
                 }
                 else

@@ -90,7 +90,7 @@ namespace ConfigureDedSwipe
             chkNormalizeDedSwipes.Checked = true;
             rsDedSwipeFormats = (_Recordset)topLevelObject.FetchRSWithSQL("SELECT ValueSetting1 FROM DNASettings WHERE KeyName='TKE' AND SettingName = 'NormalizeDedSwipe'");
 
-            if ((!(rsDedSwipeFormats == null)) && (!rsDedSwipeFormats.EOF))
+            if (rsDedSwipeFormats != null && !rsDedSwipeFormats.EOF)
             {
                 chkNormalizeDedSwipes.Checked = Convert.ToBoolean(rsDedSwipeFormats.Fields["ValueSetting1"].Value);
             }
@@ -113,7 +113,7 @@ namespace ConfigureDedSwipe
             setting.KeyName = "TKE";
             setting.SettingName = "NormalizeDedSwipe";
             // The flag is stored as 1 or 0, which LoadFormats turns back into the check state.
-            setting.ValueSetting1 = Convert.ToInt32(chkNormalizeDedSwipes.Checked ? 1 : 0);
+            setting.ValueSetting1 = chkNormalizeDedSwipes.Checked ? 1 : 0;
             setting.StationName = "GlobalDNA";
             setting.OperatorName = "admin";
             setting.Add();

@@ -67,10 +67,10 @@ namespace PelriTix
         {
             // Big-endian, unlike the BitConverter fields: bytes 03-FF-05-01 give 0x03FF0501.
             // index+3 must lie inside the buffer.
-            return (UInt32)((UInt32)buffer[index] << 24
+            return (UInt32)buffer[index] << 24
                  | (UInt32)buffer[index + 1] << 16
                  | (UInt32)buffer[index + 2] << 8
-                 | (UInt32)buffer[index + 3]);
+                 | (UInt32)buffer[index + 3];
         }
 
         string NakName(byte code)

@@ -23,12 +23,10 @@ namespace PelriTix
         {
             // Reads most significant byte first, unlike the BitConverter reads in the constructor,
             // which follow machine byte order.
-            UInt32 objectId = ((UInt32)buffer[index + 0]) << 24 |
+            return ((UInt32)buffer[index + 0]) << 24 |
                   ((UInt32)buffer[index + 1]) << 16 |
                   ((UInt32)buffer[index + 2]) << 8 |
                   ((UInt32)buffer[index + 3]);
-
-            return objectId;
         }
 
         public LormetroOutboundPacket(byte[] packet)
@@ -64,7 +62,7 @@ namespace PelriTix
                 {
                     // Bit j of byte k maps to floor k*8+j, least significant bit first, e.g. 0x05
                     // at k=1 sets floors 8 and 10.
-                    byte tempByte = packet[(0 + k) + floorOffset];
+                    byte tempByte = packet[k + floorOffset];
                     for (int j = 0; j < 8; j++)
                     {
                         LandingMatrixFront.Set(k * 8 + j, (tempByte & (1 << j)) > 0);
@@ -76,7 +74,7 @@ namespace PelriTix
                 floorOffset += 16;
                 for (int k = 0; k < 16; k++)
                 {
-                    byte tempByte = packet[(0 + k) + floorOffset];
+                    byte tempByte = packet[k + floorOffset];
                     for (int j = 0; j < 8; j++)
                     {
                         LandingMatrixRear.Set(k * 8 + j, (tempByte & (1 << j)) > 0);

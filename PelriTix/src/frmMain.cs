@@ -96,7 +96,7 @@ namespace PelriTix
                 txtFileName.Text = openFileDialog1.FileName;
                 // Reads the whole log once just to build the group list.
                 var groups = FindGroupIpAddresses(txtFileName.Text);
-                List<int> groupKeys = groups.Keys.ToList<int>();
+                List<int> groupKeys = groups.Keys.ToList();
                 // Dictionary order is unspecified, so keys are sorted to list groups by ascending
                 // number.
                 groupKeys.Sort();

@@ -290,7 +290,7 @@ namespace PrilaRio.Utility
                 // 8 of them. For example, with 32 bits, bytes 4 to 7 go to tmp[0..3], which
                 // reverses the lower 4 bytes of the value. A remainder of bits below a whole byte
                 // is dropped.
-                var bytes = BitConverter.GetBytes(bits).ToArray().Reverse().ToArray();
+                var bytes = BitConverter.GetBytes(bits).Reverse().ToArray();
 
                 var tmp = new byte[8];
                 var noOfBytes = _totalBits / 8;

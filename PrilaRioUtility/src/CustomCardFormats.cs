@@ -109,7 +109,7 @@ namespace PrilaRio.Utility
                         var bitsType = (uint)f.CredentialType;
                         var bitsMask = f.CardMask;
 
-                        if (!encoders.Values.Any(e => (uint)e.BitLength == bitsMask.Length))
+                        if (!encoders.Values.Any(e => e.BitLength == bitsMask.Length))
                         {
                             var parity1Mask = f.ParityMask1 ?? "";
                             var parity2Mask = f.ParityMask2 ?? "";
@@ -169,7 +169,7 @@ namespace PrilaRio.Utility
 
             // Looked up by bit length, not by format type, so the result depends on which encoder
             // was loaded for that length.
-            var cardEncoder = encoders.Values.FirstOrDefault(e => (uint)e.BitLength == bitLength);
+            var cardEncoder = encoders.Values.FirstOrDefault(e => e.BitLength == bitLength);
             if (cardEncoder != null)
             {
                 // The bytes become hex in array order with the dashes removed, so { 0x1A, 0x2B }
@@ -188,7 +188,7 @@ namespace PrilaRio.Utility
             cardNo = 0;
             facCode = 0;
 
-            var cardEncoder = encoders.Values.FirstOrDefault(e => (uint)e.BitLength == bitLength);
+            var cardEncoder = encoders.Values.FirstOrDefault(e => e.BitLength == bitLength);
             if (cardEncoder == null) return retVal;
 
             cardEncoder.Decode(bitStream, ref cardNo, ref facCode);

@@ -62,9 +62,7 @@ namespace PrilaRio.Utility
                     if (interval.Saturday)
                         dayMask |= 0x01;
 
-                    int bMPM = interval.BeginMPM.GetValueOrDefault();
-                    int eMPM = interval.EndMPM.GetValueOrDefault();
-                    _intervals.Add(new TimeZonePair(bMPM, eMPM, dayMask));
+                    _intervals.Add(new TimeZonePair(interval.BeginMPM.GetValueOrDefault(), interval.EndMPM.GetValueOrDefault(), dayMask));
                 }
             }
         }

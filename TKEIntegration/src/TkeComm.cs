@@ -112,7 +112,7 @@ namespace TKEIntegration
 
         public List<GroupStatus> ActiveGroups()
         {
-            return _groups.Values.ToList<GroupStatus>();
+            return _groups.Values.ToList();
         }
 
         public int GetObjectStatus(uint objectId)
@@ -310,7 +310,7 @@ namespace TKEIntegration
                                 // Just automatically ACK everything.
                                 if (!inPkt.IsAckNak())
                                 {
-                                    var ack = new TkeAckNakPacket(inPkt.PacketId, 0, (int) inPkt.GroupNo);
+                                    var ack = new TkeAckNakPacket(inPkt.PacketId, 0, inPkt.GroupNo);
                                     _sendQueue.Enqueue(ack);
                                 }
 
@@ -325,8 +325,7 @@ namespace TKEIntegration
                                             inPkt.PacketId);
                                         if (_sentPackets.ContainsKey(inPkt.PacketId))
                                         {
-                                            TkeOutboundPacket outPkt = null;
-                                            if (!_sentPackets.TryRemove(inPkt.PacketId, out outPkt))
+                                            if (!_sentPackets.TryRemove(inPkt.PacketId, out _))
                                                 SiLogger.LogError("Unable to remove sent packet from queue. Packet Id={0}",
                                                     inPkt.PacketId);
                                             else
@@ -606,7 +605,7 @@ namespace TKEIntegration
                         var ipAddr = IpAddressToInt(uni.Address);
                         var netMask = IpAddressToInt(uni.IPv4Mask);
                         var network = ipAddr & netMask;
-                        var broadcastAddress = (network | (~(netMask | (uint) 0xFFFFFFFF)));
+                        var broadcastAddress = (network | (~(netMask | 0xFFFFFFFF)));
 
                         // if last mask is zero, then this is our first time through, so accept ANY result. 
                         if (mostLikelyNetMask == 0 && gateway!= null)
@@ -672,7 +671,7 @@ namespace TKEIntegration
                     }
                     else
                     {
-                        SiLogger.LogMessage("Kiosk Swipe: GrpNo[{0}] FloorNo[{1}] KioskNo[{2}] Location[{3}] CardNumber[{4}] IsOutbound[{5}]", kiosk.GroupNo, kiosk.TKE_Floor.FloorNo, kiosk.KioskNo,(int)kiosk.Orientation, cardNumber, kiosk.IsInbound);
+                        SiLogger.LogMessage("Kiosk Swipe: GrpNo[{0}] FloorNo[{1}] KioskNo[{2}] Location[{3}] CardNumber[{4}] IsOutbound[{5}]", kiosk.GroupNo, kiosk.TKE_Floor.FloorNo, kiosk.KioskNo, kiosk.Orientation, cardNumber, kiosk.IsInbound);
 
                         if (kiosk.IsInbound)
                         {
@@ -733,9 +732,7 @@ namespace TKEIntegration
                                 (uint)groupNo << 24 | 9,
                                 (uint)groupNo << 24 | 10,
                                 (uint)groupNo << 24 | 11,
-                                (uint) groupNo <<
-                                24 |
-                                12
+                                (uint)groupNo << 24 | 12
                             });
                             cfg.SetUserIds(new List<uint>
                             {

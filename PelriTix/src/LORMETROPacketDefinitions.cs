@@ -235,7 +235,7 @@ namespace PelriTix
                 text += String.Format("({0}) ", this.ObjectIdToString());
                 if (this.Command == (UInt16)LormetroPacketType.EsStatus)
                 {
-                    text += String.Format(" {0}", (this.Status == 1) ? "Online" : "Offline");
+                    text += String.Format(" {0}", (this.OnlineStatus == DedStatus.Online) ? "Online" : "Offline");
                 }
             }
 

@@ -237,9 +237,9 @@ namespace PelriTix
                             var command = new LormetroInboundPacket(ExtractCommandBytes(logEntry.Title));
 
                             // only consider ES Status messages of groups not recorded yet
-                            if (command.Command ==  2)
+                            if (command.Command == (UInt16)LormetroPacketType.EsStatus)
                             {
-                                // Command 2 is EsStatus. The first address seen for a group wins;
+                                // The first address seen for a group wins;
                                 // later status packets for that group from other addresses are
                                 // ignored.
                                 if(groupInfo.ContainsKey(command.GroupNo) == false)
@@ -297,7 +297,7 @@ namespace PelriTix
                                     var outboundPacket = new LormetroOutboundPacket(rawCommandBytes);
 
                                     // for Log Image and Cross Master Floor Vote Packets extract the landing matrix so it an be decoded.
-                                    if ((outboundPacket.Command >= 3) && (outboundPacket.Command <= 4))
+                                    if ((outboundPacket.Command >= (UInt16)LormetroPacketType.EsConfiguration) && (outboundPacket.Command <= (UInt16)LormetroPacketType.SsCardSwipe))
                                     {
                                         if (showLandingMatrix)
                                         {
@@ -419,7 +419,7 @@ namespace PelriTix
                                 if (logEntry.Title.StartsWith("<"))
                                 {
                                     // Not an ACK.
-                                    if (command.Command != 1)
+                                    if (command.Command != (UInt16)LormetroPacketType.AckNak)
                                     {
                                         // They should be unique; keep the first to arrive.
                                         if (inboundPackets.ContainsKey(command.PacketId))
@@ -459,9 +459,9 @@ namespace PelriTix
 
                                     // Outbound commands other than 1, 3 and 4 are listed but
                                     // neither tracked nor decoded for landing matrices.
-                                    if (outboundPacket.Command != 1)
+                                    if (outboundPacket.Command != (UInt16)LormetroPacketType.AckNak)
                                     {
-                                        if ((outboundPacket.Command >= 3) && (outboundPacket.Command <= 4))
+                                        if ((outboundPacket.Command >= (UInt16)LormetroPacketType.EsConfiguration) && (outboundPacket.Command <= (UInt16)LormetroPacketType.SsCardSwipe))
                                         {
                                             // They should be unique; keep the first to arrive.
                                             if (outboundPackets.ContainsKey(outboundPacket.PacketId))

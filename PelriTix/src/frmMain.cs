@@ -9,7 +9,6 @@ using Gurock.SmartInspect;
 using System.Text.RegularExpressions;
 using System.IO;
 using PelriTix.Properties;
-using System.Runtime.Remoting.Contexts;
 
 namespace PelriTix
 {

@@ -279,19 +279,19 @@ namespace TKEIntegration
             }
         }
 
-        private void SendKioskStatus(uint kioskNo = 0, List<ParamClass> lstParms = null)
+        private void SendKioskStatus(uint kioskKey = 0, List<ParamClass> lstParms = null)
         {
             using (dnaModel db = Dna.DNAFusionDB())
             {
-                // The kiosk key is split into fields; a field of 0 acts as a wildcard, and kioskNo
+                // The kiosk key is split into fields; a field of 0 acts as a wildcard, and kioskKey
                 // 0 matches every kiosk.
-                int groupNo = kioskNo.GroupNo();
-                int floorNo = kioskNo.Landing();
-                int itemId = kioskNo.Id();
-                int flags = kioskNo.Flags();
+                int groupNo = kioskKey.GroupNo();
+                int floorNo = kioskKey.Landing();
+                int itemId = kioskKey.Id();
+                int flags = kioskKey.Flags();
                 try
                 {
-                    foreach (var kiosk in db.TKE_Kiosk.AsEnumerable().Where(k => kioskNo == 0 ||
+                    foreach (var kiosk in db.TKE_Kiosk.AsEnumerable().Where(k => kioskKey == 0 ||
                         (k.GroupNo == groupNo &&
                         (k.FloorNo == floorNo || floorNo == 0) &&
                         (k.KioskNo == itemId || itemId == 0) &&
